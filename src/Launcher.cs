@@ -105,7 +105,8 @@ internal static class Launcher
         // will not let go of) - the window is never shown, and DestroyHandle
         // removes anything that escaped the natural cleanup.
         NativeWindow handleOnly = new NativeWindow();
-        handleOnly.CreateHandle(new CreateParams());
+        // An empty caption, not none: Mono's Windows Forms cannot create a window without one.
+        handleOnly.CreateHandle(new CreateParams { Caption = "" });
         try
         {
             NotifyIconData icon = new NotifyIconData();
@@ -130,7 +131,15 @@ internal static class Launcher
         }
         finally
         {
-            handleOnly.DestroyHandle();
+            try
+            {
+                handleOnly.DestroyHandle();
+            }
+            catch (InvalidCastException)
+            {
+                // Mono's Windows Forms cannot destroy a window that belongs to no control; the
+                // window ends with this program instead.
+            }
         }
     }
 
