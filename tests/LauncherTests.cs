@@ -73,8 +73,14 @@ public class LauncherTests
 		{
 			try
 			{
-				Thread.Sleep(1500);
-				Assert.Equal(0, Programs.Run(launcher, null, "--taskbar").Code);
+				// The tray takes a moment to claim the display's tray selection.
+				var code = 3;
+				for (var tries = 0; tries < 20 && code == 3; tries++)
+				{
+					Thread.Sleep(300);
+					code = Programs.Run(launcher, null, "--taskbar").Code;
+				}
+				Assert.Equal(0, code);
 			}
 			finally
 			{
