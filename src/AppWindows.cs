@@ -5,8 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Management;
 
@@ -15,7 +13,6 @@ internal static class AppWindows
 {
 	private const string ProgramLines = "SELECT ProcessId, CommandLine FROM Win32_Process";
 	private const string ProfileFolder = "login-profile";
-	private const int WaitForEndMs = 5000;
 
 	// The browser profile folder the app starts its browser with.
 	public static string LoginProfileDir()
@@ -80,54 +77,24 @@ internal static class AppWindows
 	// Asks each program to close its main window, then waits for those asked to end, at most five seconds in all.
 	public static void CloseAll(string profileDir)
 	{
-		var asked = new List<Process>();
-		try
+		var asked = new HashSet<int>();
+		foreach (var id in ProgramsStartedWith(profileDir))
 		{
-			foreach (var id in ProgramsStartedWith(profileDir))
+			using (var program = StopApp.Open(id))
 			{
-				var program = StopApp.Open(id);
-				if (program == null)
-				{
-					continue;
-				}
 				try
 				{
-					if (program.CloseMainWindow())
+					if (program != null && program.CloseMainWindow())
 					{
-						asked.Add(program);
-						continue;
+						asked.Add(id);
 					}
 				}
 				catch (InvalidOperationException)
 				{
 					// It ended between being listed and being asked to close.
 				}
-				program.Dispose();
-			}
-			var clock = Stopwatch.StartNew();
-			foreach (var program in asked)
-			{
-				var remainingMs = WaitForEndMs - (int)clock.ElapsedMilliseconds;
-				if (remainingMs <= 0)
-				{
-					return;
-				}
-				try
-				{
-					program.WaitForExit(remainingMs);
-				}
-				catch (Win32Exception)
-				{
-					// It could not be waited for.
-				}
 			}
 		}
-		finally
-		{
-			foreach (var program in asked)
-			{
-				program.Dispose();
-			}
-		}
+		StopApp.WaitForEnd(asked);
 	}
 }

@@ -260,7 +260,7 @@ internal static class StopApp
 	}
 
 	// Waits for what was asked to end to be gone, for at most five seconds.
-	private static void WaitForEnd(HashSet<int> doomed)
+	public static void WaitForEnd(HashSet<int> doomed)
 	{
 		var clock = Stopwatch.StartNew();
 		foreach (var id in doomed)

@@ -17,7 +17,6 @@ public class LauncherTests
 				File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
 			}
 		}
-		Programs.Shell("chmod +x '" + folder + "/node.exe' 2>/dev/null");
 		return Path.Combine(folder, "GanttPulse.exe");
 	}
 

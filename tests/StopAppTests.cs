@@ -24,7 +24,6 @@ public class StopAppTests
 		var page = Path.Combine(ProfileDir, "page");
 		File.WriteAllText(page, "");
 		File.Copy("/bin/sh", Path.Combine(app, "sh"));
-		Programs.Shell("chmod +x " + Path.Combine(app, "sh"));
 		var start = new ProcessStartInfo(Path.Combine(app, "sh"));
 		start.ArgumentList.Add("-c");
 		start.ArgumentList.Add("tail -f \"$0\" & wait");

@@ -33,32 +33,33 @@ typedef struct { DWORD state, localAddr, localPort, remoteAddr, remotePort, owni
 /* Linux's TCP states, 1 to 11, as MIB_TCP_STATE numbers them. */
 static const DWORD tcp_states[] = { 0, 5, 3, 4, 6, 7, 11, 1, 8, 9, 2, 10 };
 
-/* The process that holds the socket with the inode, or 0. */
-static DWORD owner_of_socket(unsigned long inode)
+/* Gives each row the process that holds its socket, found by the socket inodes in /proc/PID/fd, in one walk. */
+static void find_owners(TcpRow *rows, const unsigned long *inodes, DWORD count)
 {
-	char wanted[64], path[600], target[64];
-	DWORD owner = 0;
+	char path[600], target[64];
 	DIR *proc = opendir("/proc");
 	struct dirent *process;
-	snprintf(wanted, sizeof wanted, "socket:[%lu]", inode);
-	while (proc && !owner && (process = readdir(proc))) {
+	while (proc && (process = readdir(proc))) {
 		DIR *fds;
 		struct dirent *fd;
 		if (process->d_name[0] < '0' || process->d_name[0] > '9') continue;
 		snprintf(path, sizeof path, "/proc/%s/fd", process->d_name);
 		if (!(fds = opendir(path))) continue;
-		while (!owner && (fd = readdir(fds))) {
+		while ((fd = readdir(fds))) {
+			unsigned long inode;
 			ssize_t length;
+			DWORD index;
 			snprintf(path, sizeof path, "/proc/%s/fd/%s", process->d_name, fd->d_name);
 			length = readlink(path, target, sizeof target - 1);
 			if (length < 0) continue;
 			target[length] = 0;
-			if (strcmp(target, wanted) == 0) owner = (DWORD)atoi(process->d_name);
+			if (sscanf(target, "socket:[%lu]", &inode) != 1) continue;
+			for (index = 0; index < count; index++)
+				if (inodes[index] == inode && !rows[index].owningPid) rows[index].owningPid = (DWORD)atoi(process->d_name);
 		}
 		closedir(fds);
 	}
 	if (proc) closedir(proc);
-	return owner;
 }
 
 DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL sorted, DWORD ipVersion, int tableClass, DWORD reserved)
@@ -66,6 +67,7 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL sorted, DWORD ipVersion
 	FILE *tcp;
 	char line[512];
 	TcpRow *rows = NULL;
+	unsigned long *inodes = NULL;
 	DWORD count = 0, needed;
 	if (ipVersion != AF_INET_WINDOWS || tableClass != TCP_TABLE_OWNER_PID_ALL || !size) return ERROR_INVALID_PARAMETER;
 	if (!(tcp = fopen("/proc/net/tcp", "r"))) return ERROR_INVALID_PARAMETER;
@@ -75,13 +77,15 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL sorted, DWORD ipVersion
 		if (sscanf(line, " %*d: %x:%x %x:%x %x %*s %*s %*s %*s %*s %lu",
 				&local, &localPort, &remote, &remotePort, &state, &inode) != 6) continue;
 		rows = realloc(rows, (count + 1) * sizeof *rows);
+		inodes = realloc(inodes, (count + 1) * sizeof *inodes);
 		/* /proc/net/tcp writes an address as the number its network-order bytes make here, and a port as a number. */
 		rows[count].state = state < 12 ? tcp_states[state] : 0;
 		rows[count].localAddr = local;
 		rows[count].localPort = htons(localPort);
 		rows[count].remoteAddr = remote;
 		rows[count].remotePort = htons(remotePort);
-		rows[count].owningPid = inode ? owner_of_socket(inode) : 0;
+		rows[count].owningPid = 0;
+		inodes[count] = inode;
 		count++;
 	}
 	fclose(tcp);
@@ -89,8 +93,12 @@ DWORD GetExtendedTcpTable(void *table, DWORD *size, BOOL sorted, DWORD ipVersion
 	if (!table || *size < needed) {
 		*size = needed;
 		free(rows);
+		free(inodes);
 		return ERROR_INSUFFICIENT_BUFFER;
 	}
+	/* The owners are looked for only once the rows will be given. */
+	find_owners(rows, inodes, count);
+	free(inodes);
 	memcpy(table, &count, sizeof count);
 	if (count) memcpy((char *)table + sizeof count, rows, count * sizeof(TcpRow));
 	free(rows);
