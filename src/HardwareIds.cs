@@ -37,7 +37,7 @@ internal static class HardwareIds
 	private const string DiskHeader = "\"SerialNumber\",\"Model\"";
 	private const string MachineGuidKey = @"SOFTWARE\Microsoft\Cryptography";
 	private const string MachineGuidValue = "MachineGuid";
-	private const string BoardQuery = "SELECT * FROM Win32_ComputerSystemProduct";
+	private const string ProductQuery = "SELECT * FROM Win32_ComputerSystemProduct";
 
 	// Writes all three parts, each with its marker line, in the order the parts are written.
 	public static int RunAll()
@@ -181,7 +181,7 @@ internal static class HardwareIds
 		// The MachineGuid comes first; if it throws, no product ids are read, and in RunAll the
 		// whole part becomes the error line.
 		lines.Add(MachineGuid());
-		using (var searcher = new ManagementObjectSearcher(BoardQuery))
+		using (var searcher = new ManagementObjectSearcher(ProductQuery))
 		using (var found = searcher.Get())
 		{
 			foreach (ManagementObject system in found)
